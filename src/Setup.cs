@@ -18,6 +18,10 @@ namespace UpPdf.Setup {
         return Engine.VerifyOnly();
       if (args.Any(arg => arg.Equals("/S", StringComparison.OrdinalIgnoreCase)))
         return RunSilent(args);
+      return RunWindow();
+    }
+
+    static int RunWindow() {
       Application app = new Application();
       return app.Run(new SetupWindow().Window);
     }
