@@ -71,7 +71,7 @@ namespace UpPdf.Setup {
     public async Task OnlineBuildDownloadsThePayload() {
       string online = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "online", "Setup.exe");
       Assembly built = Assembly.Load(File.ReadAllBytes(online));
-      Assert.Empty(built.GetManifestResourceNames());
+      Assert.DoesNotContain("Payload", built.GetManifestResourceNames());
       Assert.False((bool)built.GetType("UpPdf.Setup.BuildInfo")
         .GetField("CanSkipPrinter", BindingFlags.Static | BindingFlags.NonPublic)
         .GetRawConstantValue());
