@@ -8,10 +8,9 @@ namespace UpPdf.Setup {
   static class Setup {
     [STAThread]
     static int Main(string[] args) {
-      System.Globalization.CultureInfo culture =
-        System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
-      System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
-      System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = culture;
+      CultureInfo culture = CultureInfo.GetCultureInfo("pt-BR");
+      CultureInfo.DefaultThreadCurrentCulture = culture;
+      CultureInfo.DefaultThreadCurrentUICulture = culture;
       AppContext.SetSwitch("Switch.System.Windows.DoNotScaleForDpiChanges", false);
       // /VERIFY is checked before /S, so it wins when both are given.
       if (args.Any(arg => arg.Equals("/VERIFY", StringComparison.OrdinalIgnoreCase)))
