@@ -71,13 +71,13 @@ namespace UpPdf.Setup {
     internal void FitSidebar(double availableWidth) {
       // At 725 or wider the sidebar is shown in a 228-wide column; below that it is collapsed and
       // the margins shrink.
-      bool compact = availableWidth >= 725;
-      Find<Border>("Sidebar").Visibility = compact ?
+      bool wide = availableWidth >= 725;
+      Find<Border>("Sidebar").Visibility = wide ?
         Visibility.Visible : Visibility.Collapsed;
-      Find<ColumnDefinition>("SidebarColumn").Width = new GridLength(compact ? 228 : 0);
-      Find<Grid>("MainBody").Margin = compact ?
+      Find<ColumnDefinition>("SidebarColumn").Width = new GridLength(wide ? 228 : 0);
+      Find<Grid>("MainBody").Margin = wide ?
         new Thickness(32, 26, 32, 20) : new Thickness(23, 15, 23, 10);
-      Find<TextBlock>("OptionsSubtitle").Margin = new Thickness(0, 6, 0, compact ? 23 : 14);
+      Find<TextBlock>("OptionsSubtitle").Margin = new Thickness(0, 6, 0, wide ? 23 : 14);
     }
 
     void FitWindow() {
