@@ -46,13 +46,14 @@ namespace UpPdf.Setup {
       if (!new WindowsPrincipal(WindowsIdentity.GetCurrent())
         .IsInRole(WindowsBuiltInRole.Administrator)) {
         // /D= goes last, since RunSilent takes the rest of the command line as the folder.
-        Process elevated = Process.Start(new ProcessStartInfo(
+        using (Process elevated = Process.Start(new ProcessStartInfo(
           Assembly.GetExecutingAssembly().Location,
-          "/S" + (printer ? "" : " /NO_PRINTER") + " /D=" + directory) { Verb = "runas" });
-        elevated.WaitForExit();
-        if (elevated.ExitCode != 0)
-          throw new InstallException("A instalação não foi concluída. Código " +
-            elevated.ExitCode + ".", elevated.ExitCode);
+          "/S" + (printer ? "" : " /NO_PRINTER") + " /D=" + directory) { Verb = "runas" })) {
+          elevated.WaitForExit();
+          if (elevated.ExitCode != 0)
+            throw new InstallException("A instalação não foi concluída. Código " +
+              elevated.ExitCode + ".", elevated.ExitCode);
+        }
         return;
       }
       progress?.Report("Copiando os arquivos do Up!PDF.");
