@@ -9,6 +9,9 @@ using System.Security.Principal;
 
 namespace UpPdf.Setup {
   static class Engine {
+    // Native.HasVirtualPrinter looks for the printer under this same name.
+    internal const string PrinterName = "Up!PDF Print";
+
     // An unset ProgramFiles leaves a relative path, which only ValidateDestination refuses.
     internal static readonly string DefaultDirectory = Path.Combine(
       Environment.GetEnvironmentVariable("ProgramFiles") ?? "", "Up!PDF");
@@ -76,7 +79,7 @@ namespace UpPdf.Setup {
       progress?.Report("Adicionando a impressora Up!PDF Print.");
       // rundll32's exit code tells nothing; the window asks Native.HasVirtualPrinter instead.
       using (Process printui = Process.Start(new ProcessStartInfo("rundll32",
-        "printui.dll,PrintUIEntry /if /b \"Up!PDF Print\" /f \"" +
+        "printui.dll,PrintUIEntry /if /b \"" + PrinterName + "\" /f \"" +
         Environment.GetEnvironmentVariable("windir") + "\\inf\\prnms009.inf\"" +
         " /r \"PORTPROMPT:\" /m \"Microsoft Print To PDF\"") { UseShellExecute = false })) {
         printui.WaitForExit();

@@ -78,7 +78,7 @@ namespace UpPdf.Setup {
 
     internal static bool HasVirtualPrinter() {
       IntPtr printer;
-      if (!OpenPrinter("Up!PDF Print", out printer, IntPtr.Zero)) return false;
+      if (!OpenPrinter(Engine.PrinterName, out printer, IntPtr.Zero)) return false;
       ClosePrinter(printer);
       return true;
     }
